@@ -9,7 +9,7 @@ dotnet build example/Example.csproj -c Release -nologo -v q
 case "${1:-}" in
     test)
         packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
-        mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/AOA.Tests.dll
+        xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Release/net48/AOA.Tests.dll
         ;;
     example)
         shift

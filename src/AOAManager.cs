@@ -15,6 +15,12 @@ namespace AOA
         private static int switchAttempt = 0;
         static object _lock = new object();
 
+        static AOAManager()
+        {
+            timer.Interval = 1000;
+            timer.Tick += Timer_Tick;
+        }
+
         public static void Connect()
         {
             try
@@ -255,6 +261,9 @@ namespace AOA
                         Thread.Sleep(1000); // 1초 대기
                         retryCount++;
                     }
+
+                    // 늦게 돌아오는 장치는 타이머로 계속 찾기
+                    timer.Start();
                 }
                 else
                 {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AOA.Tests
@@ -86,6 +88,50 @@ namespace AOA.Tests
             {
                 Plug(true);
             }
+        }
+
+        [Fact]
+        public void TimerConnectsPhoneThatSwitchesSlowly()
+        {
+            int start = Replug();
+            Environment.SetEnvironmentVariable("PHONE_SWITCH_DELAY_MS", "8000");
+            try
+            {
+                object writer = Global.Current.writer;
+                Thread host = new Thread(() =>
+                {
+                    AOAManager.Connect();
+                    for (int i = 0; i < 400 && Global.Current.writer == writer; i++)
+                    {
+                        Application.DoEvents();
+                        Thread.Sleep(50);
+                    }
+                });
+                host.Start();
+                host.Join();
+                Assert.NotSame(writer, Global.Current.writer);
+                AOAManager.SendData("slow");
+                Assert.Equal(Switch.Concat(new[] { "message: slow" }), PhoneLines(start));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PHONE_SWITCH_DELAY_MS", null);
+            }
+        }
+
+        [Fact]
+        public void LogKeepsNewestLineFirstWithin8000Characters()
+        {
+            Replug();
+            for (int i = 0; i < 40; i++)
+            {
+                AOAManager.SendData("message " + i + " " + new string('.', 300));
+            }
+            string history = Global.Current.AOAHistory;
+            string newest = history.Substring(0, history.IndexOf(Environment.NewLine) + Environment.NewLine.Length);
+            Assert.EndsWith("message 39 " + new string('.', 300) + Environment.NewLine, newest);
+            Assert.True(history.IndexOf("message 39 ") < history.IndexOf("message 38 "));
+            Assert.Equal(8000 + newest.Length, history.Length);
         }
     }
 }
