@@ -113,7 +113,6 @@ namespace LibUsbDotNet.Main
         public byte Request;
         public short Value;
         public short Index;
-        public short Length;
 
         public UsbSetupPacket(byte requestType, byte request, short value, short index, short length)
         {
@@ -121,7 +120,6 @@ namespace LibUsbDotNet.Main
             Request = request;
             Value = value;
             Index = index;
-            Length = length;
         }
     }
 
