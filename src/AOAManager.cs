@@ -86,11 +86,13 @@ namespace AOA
                                 else
                                 {
                                     AddLog(DateTime.Now.ToString() + "" + Environment.NewLine);
+                                    switchAttempt = 0;
                                 }
                             }
                             catch (Exception ex)
                             {
                                 AddLog(DateTime.Now.ToString() + "" + ex.Message + Environment.NewLine);
+                                switchAttempt = 0;
                             }
                         }
                     }
@@ -268,11 +270,13 @@ namespace AOA
                 else
                 {
                     AddLog(DateTime.Now.ToString() + "" + Environment.NewLine);
+                    switchAttempt = 0;
                 }
             }
             catch (Exception ex)
             {
                 AddLog(DateTime.Now.ToString() + "" + ex.Message + Environment.NewLine);
+                switchAttempt = 0;
             }
         }
 

@@ -60,6 +60,21 @@ namespace AOA.Tests
             Assert.Equal(new[] { "message: second", "message: third" }, PhoneLines(start));
         }
 
+        [Theory]
+        [InlineData("start")]
+        [InlineData("open")]
+        public void ConnectSwitchesAgainAfterSwitchFails(string refuse)
+        {
+            Replug();
+            Environment.SetEnvironmentVariable("PHONE_REFUSE", refuse);
+            AOAManager.Connect();
+            Environment.SetEnvironmentVariable("PHONE_REFUSE", null);
+            int start = File.ReadAllText(PhoneLog).Length;
+            AOAManager.Connect();
+            AOAManager.SendData("after");
+            Assert.Equal(Switch.Concat(new[] { "message: after" }), PhoneLines(start));
+        }
+
         [Fact]
         public void SendDataSwitchesAgainAfterPhoneIsPluggedInAgain()
         {

@@ -5,6 +5,7 @@
  * Vendor requests 0x33 (protocol, answers 2), 0x34 (identity string wIndex 0 to 5) and 0x35 (start)
  * switch it: it leaves the bus and comes back as product 0x2D01 at a new address, PHONE_SWITCH_DELAY_MS
  * milliseconds later. PHONE_PLUGGED=0 takes it off the bus; plugged in again it is back in normal mode.
+ * PHONE_REFUSE=open refuses the opening of the phone in normal mode, PHONE_REFUSE=start the start request.
  * Each thing it receives is a line in the file PHONE_LOG names, else on standard output. */
 #include <stdarg.h>
 #include <stdint.h>
@@ -14,6 +15,7 @@
 #include <sys/types.h>
 #include <time.h>
 
+#define LIBUSB_ERROR_ACCESS -3
 #define LIBUSB_ERROR_NO_DEVICE -4
 #define LIBUSB_ERROR_NOT_FOUND -5
 #define LIBUSB_ERROR_TIMEOUT -7
@@ -79,6 +81,12 @@ static void update(void)
     }
 }
 
+static int refused(const char *request)
+{
+    const char *refuse = getenv("PHONE_REFUSE");
+    return refuse && strcmp(refuse, request) == 0;
+}
+
 static int gone(libusb_device_handle *handle)
 {
     update();
@@ -137,6 +145,7 @@ int libusb_open(libusb_device *device, libusb_device_handle **handle)
 {
     update();
     if (device->address != address) return LIBUSB_ERROR_NO_DEVICE;
+    if (device->product == 0x4EE8 && refused("open")) return LIBUSB_ERROR_ACCESS;
     *handle = malloc(sizeof(libusb_device_handle));
     (*handle)->address = address;
     return 0;
@@ -184,6 +193,7 @@ int libusb_control_transfer(libusb_device_handle *handle, uint8_t request_type, 
     if (request_type == 0x40 && request == 0x35)
     {
         say("start");
+        if (refused("start")) return LIBUSB_ERROR_PIPE;
         const char *delay = getenv("PHONE_SWITCH_DELAY_MS");
         address = 0;
         accessory = 1;
