@@ -5,7 +5,7 @@
  * Vendor requests 0x33 (protocol, answers 2), 0x34 (identity string wIndex 0 to 5) and 0x35 (start)
  * switch it: it leaves the bus and comes back as product 0x2D01 at a new address, PHONE_SWITCH_DELAY_MS
  * milliseconds later. PHONE_PLUGGED=0 takes it off the bus; plugged in again it is back in normal mode.
- * PHONE_REFUSE=open refuses the opening of the phone in normal mode, PHONE_REFUSE=start the start request.
+ * PHONE_REFUSE=open refuses to open the phone, PHONE_REFUSE=start refuses the start request.
  * Each thing it receives is a line in the file PHONE_LOG names, else on standard output. */
 #include <stdarg.h>
 #include <stdint.h>
@@ -145,7 +145,7 @@ int libusb_open(libusb_device *device, libusb_device_handle **handle)
 {
     update();
     if (device->address != address) return LIBUSB_ERROR_NO_DEVICE;
-    if (device->product == 0x4EE8 && refused("open")) return LIBUSB_ERROR_ACCESS;
+    if (refused("open")) return LIBUSB_ERROR_ACCESS;
     *handle = malloc(sizeof(libusb_device_handle));
     (*handle)->address = address;
     return 0;
