@@ -40,10 +40,10 @@ namespace AOA
             AddLog(DateTime.Now.ToString() + "" + Environment.NewLine);
             foreach (UsbRegistry infor in UsbDevice.AllDevices)
             {
-                if (infor.Vid == (int)0x18D1)
+                if (infor.Vid == 0x18D1)
                 {
                     // 이미 AOA 모드인 경우
-                    if (infor.Pid == (int)0x2D00 || infor.Pid == (int)0x2D01)
+                    if (infor.Pid == 0x2D00 || infor.Pid == 0x2D01)
                     {
                         AddLog(DateTime.Now.ToString() + string.Format("{0}", infor.Pid) + Environment.NewLine);
                         if (TryOpenRegistryDevice(infor))
@@ -52,7 +52,7 @@ namespace AOA
                         }
                     }
                     // AOA 모드로 전환이 필요한 경우
-                    else if (infor.Pid == (int)0x4EE8)
+                    else if (infor.Pid == 0x4EE8)
                     {
                         if (switchAttempt == 0)
                         {
@@ -169,7 +169,7 @@ namespace AOA
             {
                 UsbSetupPacket usbSetupPacket = new UsbSetupPacket(
                     (byte)UsbCtrlFlags.Direction_In | (byte)UsbCtrlFlags.RequestType_Vendor,
-                    (byte)0x33,  // ACCESSORY_GET_PROTOCOL
+                    0x33,  // ACCESSORY_GET_PROTOCOL
                     0, 0, 2
                 );
 
@@ -224,7 +224,7 @@ namespace AOA
                 // AOA 모드 전환 명령 (ACCESSORY_START)
                 UsbSetupPacket usbSetupPacket = new UsbSetupPacket(
                     (byte)UsbCtrlFlags.Direction_Out | (byte)UsbCtrlFlags.RequestType_Vendor,
-                    (byte)0x35,  // ACCESSORY_START
+                    0x35,  // ACCESSORY_START
                     0, 0, 0
                 );
 
@@ -249,7 +249,7 @@ namespace AOA
                         // 새로운 AOA 장치 찾기
                         foreach (UsbRegistry infor in UsbDevice.AllDevices)
                         {
-                            if (infor.Vid == (int)0x18D1 && (infor.Pid == (int)0x2D00 || infor.Pid == (int)0x2D01))
+                            if (infor.Vid == 0x18D1 && (infor.Pid == 0x2D00 || infor.Pid == 0x2D01))
                             {
                                 timer.Stop();
                                 AddLog(DateTime.Now.ToString() + string.Format("{0}", infor.Pid) + Environment.NewLine);
@@ -287,7 +287,7 @@ namespace AOA
                 // 새로운 AOA 장치 찾기
                 foreach (UsbRegistry infor in UsbDevice.AllDevices)
                 {
-                    if (infor.Vid == (int)0x18D1 && (infor.Pid == (int)0x2D00 || infor.Pid == (int)0x2D01))
+                    if (infor.Vid == 0x18D1 && (infor.Pid == 0x2D00 || infor.Pid == 0x2D01))
                     {
                         timer.Stop();
                         AddLog(DateTime.Now.ToString() + string.Format("{0}", infor.Pid) + Environment.NewLine);
