@@ -57,10 +57,8 @@ namespace AOA
                         if (switchAttempt == 0)
                         {
                             switchAttempt++;
-                            UsbRegistry usbRegistry = null;
-                            usbRegistry = infor;
 
-                            if (usbRegistry == null)
+                            if (infor == null)
                             {
                                 AddLog(DateTime.Now.ToString() + "" + Environment.NewLine);
                                 return;
@@ -70,7 +68,7 @@ namespace AOA
                             try
                             {
                                 UsbDevice androidDevice;
-                                if (usbRegistry.Open(out androidDevice))
+                                if (infor.Open(out androidDevice))
                                 {
                                     AddLog(DateTime.Now.ToString() + "" + Environment.NewLine);
 
