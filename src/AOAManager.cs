@@ -463,20 +463,20 @@ namespace AOA
                 {
                     AddLog(DateTime.Now.ToString() + "" + msg + Environment.NewLine);
 
-                    var ernz = Global.Current.writer.Write(arrayBuf_Tx, 5000, out int bytesWritten);
+                    var errorCode = Global.Current.writer.Write(arrayBuf_Tx, 5000, out int bytesWritten);
 
                     // Win32 오류인 경우 Win32 오류 코드 확인
-                    if (ernz == ErrorCode.Success || ernz == ErrorCode.None)
+                    if (errorCode == ErrorCode.Success || errorCode == ErrorCode.None)
                     {
                     }
-                    else if ((int)ernz == -16367)
+                    else if ((int)errorCode == -16367)
                     {
                         int win32Error = Marshal.GetLastWin32Error();
                         DiagnoseWin32Error(win32Error);
                     }
                     else
                     {
-                        AddLog(DateTime.Now.ToString() + string.Format("{0}", ernz) + Environment.NewLine);
+                        AddLog(DateTime.Now.ToString() + string.Format("{0}", errorCode) + Environment.NewLine);
                     }
                 }
                 else
