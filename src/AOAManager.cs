@@ -506,7 +506,7 @@ namespace AOA
                 }
                 Global.Current.AOAHistory = Global.Current.AOAHistory.Insert(0, s);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
